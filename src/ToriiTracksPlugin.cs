@@ -459,7 +459,7 @@ namespace ToriiTracks
             // Any running sleep fade is stopped first, so a sleep-out fade and a restore fade
             // never write volumes at the same time.
             if (_sleepFadeCoroutine != null) StopCoroutine(_sleepFadeCoroutine);
-            // The horn source is faded too. Its volume is not restored on wake, so it stays at 0.
+            // The horn source is faded too; OnSleepStop gives it its volume back.
             _sleepFadeCoroutine = StartCoroutine(FadeAllAudioToZero(1.0f));
         }
 
@@ -467,6 +467,7 @@ namespace ToriiTracks
         {
             _isSleeping = false;
             if (_sleepFadeCoroutine != null) StopCoroutine(_sleepFadeCoroutine);
+            if (_hornAudioSource != null) _hornAudioSource.volume = 1f;
             _sleepFadeCoroutine = StartCoroutine(RestoreAudioAfterSleep());
         }
 
@@ -760,6 +761,7 @@ namespace ToriiTracks
                 _isSleeping = false;
                 _exitSecondsCount = 0;
                 _lastBaseName = "";
+                vanillaMusicMultiplier = 1f;
 
                 if (_popupDelayCoroutine != null)
                 {
@@ -948,15 +950,17 @@ namespace ToriiTracks
                 {
                     _musicInBase = true;
 
+                    // The transition starts first, so a song loaded here is left to its entry
+                    // delay and fade instead of starting at full volume.
+                    if (_audioTransition != null) StopCoroutine(_audioTransition);
+                    _audioTransition = StartCoroutine(HandleAudioTransition(true));
+
                     // A resolved "None" does not unload the current clip here, so the previously
                     // loaded song keeps playing.
                     if (desiredSong != _activeLoadedSongKey && desiredSong != "None")
                     {
                         LoadSong(desiredSong);
                     }
-
-                    if (_audioTransition != null) StopCoroutine(_audioTransition);
-                    _audioTransition = StartCoroutine(HandleAudioTransition(true));
                 }
                 else
                 {
