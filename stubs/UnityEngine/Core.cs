@@ -262,10 +262,7 @@ namespace UnityEngine
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-44f);
     }
 
-    public struct Vector2
-    {
-        public float x, y;
-    }
+    public struct Vector2 { }
 
     public struct Vector3
     {
