@@ -68,7 +68,6 @@ namespace UnityEngine
         internal Component Attach(Component c)
         {
             c.gameObject = this;
-            c.name = name;
             c.started = false;
             components.Add(c);
             Engine.Awake(c);
