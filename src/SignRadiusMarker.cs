@@ -10,6 +10,7 @@ namespace ToriiTracks
         private CircleProjector _projector;
         private Piece _piece;
         private Sign _sign;
+        private Material _material;
 
         private void Start()
         {
@@ -43,10 +44,16 @@ namespace ToriiTracks
                     {
                         // A private material copy so changes to this marker leave the shared
                         // workbench material untouched.
-                        rend.material = new Material(rend.sharedMaterial);
+                        rend.material = _material = new Material(rend.sharedMaterial);
                     }
                 }
             }
+        }
+
+        // The engine does not free a material with its renderer, so the copy is destroyed here.
+        private void OnDestroy()
+        {
+            if (_material != null) Destroy(_material);
         }
 
         private void Update()

@@ -430,7 +430,8 @@ namespace ToriiTracks
             if (sign != null)
             {
                 string stored = sign.GetStoredSong(null);
-                if (!string.IsNullOrEmpty(stored))
+                // "None" is what the window stores for None (Default): the default song is kept.
+                if (!string.IsNullOrEmpty(stored) && stored != "None")
                 {
                     resolved = stored;
                 }
@@ -578,8 +579,9 @@ namespace ToriiTracks
 
         public void StartRaidMusic()
         {
-            // Returns before choosing a clip when raid music is off or no raid track loaded. In
-            // that case _raidClip keeps its previous value.
+            // Returns before choosing a clip when raid music is off or no raid track loaded. The
+            // last raid's clip is forgotten first, so waking from sleep does not restart it then.
+            _raidClip = null;
             if (RaidSongConfig.Value == "None" || _raidSongClipMap.Count == 0) return;
 
             AudioClip clip = null;
@@ -768,8 +770,14 @@ namespace ToriiTracks
                     StopCoroutine(_popupDelayCoroutine);
                     _popupDelayCoroutine = null;
                 }
+                if (_audioTransition != null)
+                {
+                    StopCoroutine(_audioTransition);
+                    _audioTransition = null;
+                }
 
                 if (_audioSource != null && _audioSource.isPlaying) _audioSource.Stop();
+                if (_audioSource != null) _audioSource.volume = 0f;
                 if (_raidAudioSource != null && _raidAudioSource.isPlaying) _raidAudioSource.Stop();
                 return;
             }
@@ -1131,6 +1139,8 @@ namespace ToriiTracks
         // sign settings window
         private void OnGUI()
         {
+            // A window whose sign is gone closes, so Alt+E can open one again.
+            if (_activeTargetSign == null) _showConfigWindow = false;
             if (!_showConfigWindow || _activeTargetSign == null) return;
 
             InitStyles();

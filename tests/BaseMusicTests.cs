@@ -65,7 +65,7 @@ namespace ToriiTracks.Tests
             Run(1);
             Assert.Equal(("a.wav", 0.5f), (Base.clip.name, Base.volume));
 
-            // A sign that stored None (Default) keeps the clip already loaded.
+            // A sign that stored None (Default) plays the default Song.
             Sign(120, 0).SetStoredSong("None");
             Walk(120, 0);
             Run(1);
@@ -166,10 +166,18 @@ namespace ToriiTracks.Tests
             Run(0.2);
             Assert.False(Base.isPlaying);
 
+            // Into a base with another song in the next world, then out during its entry delay.
             World.Login(Me);
+            Sign(100, 0).SetStoredSong("b.wav");
             Walk(100, 0);
-            Run(2);
-            Assert.Equal(1f, GameMusic);
+            Run(1);
+            Assert.Equal((0f, 1f), (Heard(Base), GameMusic));
+            World.Logout();
+            Run(3);
+            World.Login(Me);
+            Walk(300, 0);
+            Run(4);
+            Assert.Equal((0f, 1f), (Heard(Base), GameMusic));
         }
     }
 }
