@@ -142,15 +142,15 @@ namespace ToriiTracks
             }
 
             // The default is the first real file in each list, or "None" when the folder is empty.
-            string baseSongDefault = songFiles.Count > 1 ? songFiles[1] : "None";
-            string baseHornDefault = soundFiles.Count > 1 ? soundFiles[1] : "None";
-            string baseRaidDefault = raidSongFiles.Count > 2 ? raidSongFiles[2] : "None";
+            string defaultSong = songFiles.Count > 1 ? songFiles[1] : "None";
+            string defaultHornSound = soundFiles.Count > 1 ? soundFiles[1] : "None";
+            string defaultRaidSong = raidSongFiles.Count > 2 ? raidSongFiles[2] : "None";
 
             // 1. base music
             SongConfig = Config.Bind(
                 "1. Base Music",
                 "Song",
-                baseSongDefault,
+                defaultSong,
                 new ConfigDescription("Select the default background song to play in your base.", new AcceptableValueList<string>(songFiles.ToArray())));
 
             VolumeConfig = Config.Bind(
@@ -187,7 +187,7 @@ namespace ToriiTracks
             HornSoundConfig = Config.Bind(
                 "2. Raid War Horn",
                 "War Horn Sound",
-            baseHornDefault,
+            defaultHornSound,
             new ConfigDescription("Select the war horn sound file to play when a raid triggers.", new AcceptableValueList<string>(soundFiles.ToArray())));
 
             EnableRaidWarningsConfig = Config.Bind(
@@ -212,7 +212,7 @@ namespace ToriiTracks
             RaidSongConfig = Config.Bind(
                 "3. Raid Music",
                 "Raid Song",
-            baseRaidDefault,
+            defaultRaidSong,
             new ConfigDescription("Select a raid song or choose Random for a different track each raid.", new AcceptableValueList<string>(raidSongFiles.ToArray())));
 
             RaidVolumeConfig = Config.Bind(
