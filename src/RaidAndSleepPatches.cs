@@ -21,12 +21,12 @@ namespace ToriiTracks
             
             // While a horn raid is being handled, the call passes through to avoid intercepting
             // it.
-            if (ToriiTracksPlugin.Instance.isHandlingHornRaid) return true; // Horn is natively trying to summon something
+            if (ToriiTracksPlugin.Instance.isHandlingHornRaid) return true;
 
             ToriiTracksPlugin.Instance.HandleDelayedRaid(__instance, name, pos);
             // Returning false skips the game's method; the plugin's delayed handler takes over the
             // raid.
-            return false; // intercept and cancel vanilla execution
+            return false;
         }
     }
 

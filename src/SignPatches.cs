@@ -48,7 +48,7 @@ namespace ToriiTracks
             if (ToriiTracksPlugin.Instance != null && ToriiTracksPlugin.Instance.vanillaMusicMultiplier < 1.0f)
             {
                 // The music source is a non-public field, so it is read by reflection.
-                var musicSource = HarmonyLib.Traverse.Create(__instance).Field("m_musicSource").GetValue<AudioSource>();
+                var musicSource = Traverse.Create(__instance).Field("m_musicSource").GetValue<AudioSource>();
                 if (musicSource != null)
                 {
                     musicSource.volume *= ToriiTracksPlugin.Instance.vanillaMusicMultiplier;

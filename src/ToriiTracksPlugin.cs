@@ -820,14 +820,14 @@ namespace ToriiTracks
                             // Index 0 is the "None (Default)" button, and index i + 1 maps to
                             // songFilesList[i]. A stored name that matches no file leaves the
                             // selection on None.
-                            _uiSongIndexTemp = 0; // 0 index is "None (Default)"
+                            _uiSongIndexTemp = 0;
                             for (int i = 0; i < songFilesList.Count; i++)
                             {
                                 // The match ignores case, though the clip cache uses exact,
                                 // case-sensitive keys.
                                 if (songFilesList[i].Equals(currentSongValue, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    _uiSongIndexTemp = i + 1; // 1 index onwards is songFilesList
+                                    _uiSongIndexTemp = i + 1;
                                     break;
                                 }
                             }
